@@ -390,6 +390,7 @@ class LauncherForm : Form
         try
         {
             game.ApplyUserIni();
+            WineHost.PrepareGame(game.Install);
             Process.Start(new ProcessStartInfo(game.Target) { UseShellExecute = true,
                 WorkingDirectory = Path.GetDirectoryName(game.Target) });
             SetStatus(game.Kind == "html" ? L.T("Opened {0} in your browser", game.Name) : L.T("Launched {0}", game.Name));
@@ -577,7 +578,7 @@ class LauncherForm : Form
 
     void Extract(Tile tile, string zip, string root, bool stripTop, double from)
     {
-        root = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+        root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         Directory.CreateDirectory(root);
         using (var archive = ZipFile.OpenRead(zip))
         {
@@ -594,7 +595,7 @@ class LauncherForm : Form
             for (int i = 0; i < entries.Count; i++)
             {
                 string name = entries[i].FullName.Replace('\\', '/').Substring(prefix.Length);
-                string dest = Path.GetFullPath(Path.Combine(root, name.Replace('/', '\\')));
+                string dest = Path.GetFullPath(Path.Combine(root, name.Replace('/', Path.DirectorySeparatorChar)));
                 if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase)) continue; // zip-slip guard
                 Directory.CreateDirectory(Path.GetDirectoryName(dest));
                 try { entries[i].ExtractToFile(dest, true); }

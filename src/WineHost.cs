@@ -182,7 +182,7 @@ internal static class WineHost
             }
             return;
         }
-        if (!IsMac) { if (force) status(L.T("Multiplayer network: on Linux, use the JT7 Launcher for Linux, jt7-launcher.sh.")); return; }
+        if (!IsMac) { if (force) status(L.T("Multiplayer network: on Linux, use the ZallaNex for Linux, zallanex.sh.")); return; }
 
         string statusJson = Status();
         if (lastResult == "missing") { if (!force && JT7Vpn.Declined) return; JT7Vpn.Decline(); status(L.T("Multiplayer on Mac: install the Tailscale app from the page that just opened, open it once, then right-click the tile › Set up multiplayer network.")); try { Process.Start(MacDownload); } catch {} return; }
