@@ -36,6 +36,7 @@ public abstract class LauncherTest : IDisposable
     {
         if (form != null) { Set(form, "busyCount", 0); form.Dispose(); }
         File.Delete(List);
+        Environment.CurrentDirectory = Dir;
         try { Directory.Delete(Temp, true); } catch { }
     }
 
@@ -48,6 +49,19 @@ public abstract class LauncherTest : IDisposable
         form.Show();
         Pump(() => form.IsHandleCreated, 5);
         return form;
+    }
+
+    // Brings the network up on the Tailscale stand-in, which the launcher finds under its working
+    // folder, and returns this device's address on it.
+    protected string NetworkUp()
+    {
+        string cli = Path.Combine(Temp, "Tailscale", "tailscale.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(cli));
+        File.Copy(Path.Combine(Repo, "stubs", "Tailscale", "tailscale.exe"), cli);
+        Chmod(cli);
+        using (var up = Process.Start(cli, "up --authkey=tskey-auth-test --hostname=jt7-test")) up.WaitForExit();
+        Environment.CurrentDirectory = Temp;
+        return File.ReadAllLines(Path.Combine(Temp, "Tailscale", "state"))[0].Substring(3);
     }
 
     internal static object Get(object o, string field)

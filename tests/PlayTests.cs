@@ -9,14 +9,7 @@ public class PlayTests : LauncherTest
     [Fact]
     public void ClickingAGameStartsItWithThePlayersIniAndItsNetworkAddressAndAFailureGoesToTheStatusLine()
     {
-        // The network is up on the Tailscale stand-in, which the launcher finds under its working folder.
-        Directory.CreateDirectory(Path.Combine(Temp, "Tailscale"));
-        string cli = Path.Combine(Temp, "Tailscale", "tailscale.exe"), cwd = Environment.CurrentDirectory;
-        File.Copy(Path.Combine(Repo, "stubs", "Tailscale", "tailscale.exe"), cli);
-        Chmod(cli);
-        using (var up = System.Diagnostics.Process.Start(cli, "up --authkey=tskey-auth-test --hostname=jt7-test")) up.WaitForExit();
-        string address = File.ReadAllLines(Path.Combine(Temp, "Tailscale", "state"))[0].Substring(3);
-
+        string address = NetworkUp();
         string game = Path.Combine(Temp, "game");
         Directory.CreateDirectory(Path.Combine(game, "cfg"));
         File.WriteAllText(Path.Combine(game, "start.sh"), "#!/bin/sh\n{ echo \"$JT7_TAILSCALE_HOST\"; cat cfg/user.ini; } > played.txt\n");
@@ -26,7 +19,6 @@ public class PlayTests : LauncherTest
         File.WriteAllText(Path.Combine(game, "broken.sh"), "not a program");
         try
         {
-            Environment.CurrentDirectory = Temp;
             var form = Open("[Games]\nname = Runner\ninstall = " + game + "\ntarget = start.sh\nini = cfg/user.ini\n" +
                 "name = Broken\ninstall = " + game + "\ntarget = broken.sh\n");
             Click(Tiles(form)[0], MouseButtons.Left);
@@ -39,7 +31,6 @@ public class PlayTests : LauncherTest
         }
         finally
         {
-            Environment.CurrentDirectory = cwd;
             File.Delete(Path.Combine(Dir, "user.ini"));
         }
     }
