@@ -98,14 +98,20 @@ public abstract class LauncherTest : IDisposable
     internal static void ClickMenu(Tile tile, string item)
     {
         Click(tile, MouseButtons.Right);
-        var strips = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-        var menu = strips.Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);
+        var menu = ShownMenu();
         var found = menu.Items.Cast<ToolStripItem>().First(i => i.Text == item);
         menu.Close();
         found.PerformClick();
     }
 
     internal static int Answered;
+
+    // The menu on screen, from Mono's list of tool strips.
+    internal static ContextMenuStrip ShownMenu()
+    {
+        var strips = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        return strips.Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);
+    }
 
     // Answers the next dialog the launcher shows (a MessageBox or its own) once it is open.
     internal static void Answer(Action<Form> answer)
