@@ -83,6 +83,7 @@ class Game
         var lines = text.Split(new[] { newline }, StringSplitOptions.None).ToList();
         string section = "";
         int at = -1;
+        bool replaced = false;
         for (int i = 0; i < lines.Count; i++)
         {
             string line = lines[i].Trim();
@@ -91,10 +92,10 @@ class Game
             if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
             if (at >= 0 && (key == "name" || line.StartsWith("["))) break;
             if (key == "name" && section == Section && line.Substring(eq + 1).Trim() == Name) at = i;
-            else if (at >= 0 && key == "download") { lines[i] = "download = " + url; at = -2; break; }
+            else if (at >= 0 && key == "download") { lines[i] = "download = " + url; replaced = true; break; }
         }
-        if (at == -1) throw new InvalidOperationException(Name + " isn't in " + listFile);
-        if (at >= 0) lines.Insert(at + 1, "download = " + url);
+        if (at < 0) throw new InvalidOperationException(Name + " isn't in " + listFile);
+        if (!replaced) lines.Insert(at + 1, "download = " + url);
         File.WriteAllText(listFile, string.Join(newline, lines));
         Download = url;
     }

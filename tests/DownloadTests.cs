@@ -80,7 +80,7 @@ public class DownloadTests : LauncherTest
     {
         var form = OpenGame("Linked", "");
         string before = File.ReadAllText(List);
-        foreach (var link in new[] { "ftp://files.invalid/game.zip", "https://files.invalid/game.zip" })
+        foreach (var link in new[] { "ftp://files.invalid/game.zip", "https://old.invalid/game.zip", "https://files.invalid/game.zip" })
         {
             Answer(d => { All(d).OfType<TextBox>().Single().Text = link; Press(d, "Save"); });
             ClickMenu(Tiles(form)[0], "Set download link…");
