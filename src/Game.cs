@@ -37,13 +37,7 @@ class Game
         };
         foreach (var raw in File.ReadAllLines(listFile))
         {
-            string line = raw.Trim();
-            if (line.Length == 0 || line.StartsWith("#")) continue;
-            if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2).Trim(); continue; }
-            int eq = line.IndexOf('=');
-            if (eq < 0) continue;
-            string key = line.Substring(0, eq).Trim().ToLowerInvariant(), value = line.Substring(eq + 1).Trim();
-            if (value.Length == 0) value = null;
+            string value, key = KeyOf(raw, ref section, out value);
             if (key == "name")
             {
                 done();
@@ -62,6 +56,20 @@ class Game
         }
         done();
         return games;
+    }
+
+    // One line of games.txt: a "[Section]" line sets section; a "key = value" line gives its key in
+    // lower case and its value (null when empty). Other lines and comments give no key.
+    static string KeyOf(string raw, ref string section, out string value)
+    {
+        string line = raw.Trim();
+        value = null;
+        if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2).Trim(); return null; }
+        int eq = line.IndexOf('=');
+        if (eq < 0 || line.StartsWith("#")) return null;
+        value = line.Substring(eq + 1).Trim();
+        if (value.Length == 0) value = null;
+        return line.Substring(0, eq).Trim().ToLowerInvariant();
     }
 
     // Before each launch: the player's own copy of the entry's ini, kept beside games.txt, goes
@@ -86,12 +94,9 @@ class Game
         bool replaced = false;
         for (int i = 0; i < lines.Count; i++)
         {
-            string line = lines[i].Trim();
-            int eq = line.IndexOf('=');
-            string key = eq < 0 || line.StartsWith("#") ? null : line.Substring(0, eq).Trim().ToLowerInvariant();
-            if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
-            if (at >= 0 && (key == "name" || line.StartsWith("["))) break;
-            if (key == "name" && section == Section && line.Substring(eq + 1).Trim() == Name) at = i;
+            string value, key = KeyOf(lines[i], ref section, out value);
+            if (at >= 0 && (key == "name" || lines[i].Trim().StartsWith("["))) break;
+            if (key == "name" && section == Section && (value ?? "") == Name) at = i;
             else if (at >= 0 && key == "download") { lines[i] = "download = " + url; replaced = true; break; }
         }
         if (at < 0) throw new InvalidOperationException(Name + " isn't in " + listFile);
