@@ -21,6 +21,17 @@ public class DownloadTests : LauncherTest
     }
 
     [Fact]
+    public void ShareLinksBecomeDirectDownloadsAndOtherLinksStay()
+    {
+        Func<string, object> direct = url => Call(typeof(LauncherForm), "DirectLink", url);
+        Assert.Equal("https://drive.usercontent.google.com/download?id=1aB-c_D&export=download&confirm=t",
+            direct("https://drive.google.com/file/d/1aB-c_D/view?usp=sharing"));
+        Assert.Equal("https://www.dropbox.com/s/x1/game.zip?dl=1", direct("https://www.dropbox.com/s/x1/game.zip?dl=0"));
+        Assert.Equal("https://1drv.ms/u/s!AbC?download=1", direct("https://1drv.ms/u/s!AbC"));
+        Assert.Equal("https://example.com/game.zip", direct("https://example.com/game.zip"));
+    }
+
+    [Fact]
     public void ClickingAGameWithALinkInstallsItsZipWithoutTheTopFolder()
     {
         server.Files["top.zip"] = Tuple.Create(Zip("Top/play.sh", "go", "Top/sub/level.dat", "1"), "application/zip");

@@ -51,16 +51,27 @@ public abstract class LauncherTest : IDisposable
         return form;
     }
 
-    // Brings the network up on the Tailscale stand-in, which the launcher finds under its working
-    // folder, and returns this device's address on it.
+    // Puts the stand-in stubs/NAME where the launcher finds it, under its working folder.
+    protected string StandIn(string name)
+    {
+        string file = Path.Combine(Temp, name);
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.Copy(Path.Combine(Repo, "stubs", name), file);
+        Chmod(file);
+        Environment.CurrentDirectory = Temp;
+        return file;
+    }
+
+    // Brings the network up on the Tailscale stand-in and returns this device's address on it.
     protected string NetworkUp()
     {
-        string cli = Path.Combine(Temp, "Tailscale", "tailscale.exe");
-        Directory.CreateDirectory(Path.GetDirectoryName(cli));
-        File.Copy(Path.Combine(Repo, "stubs", "Tailscale", "tailscale.exe"), cli);
-        Chmod(cli);
-        using (var up = Process.Start(cli, "up --authkey=tskey-auth-test --hostname=jt7-test")) up.WaitForExit();
-        Environment.CurrentDirectory = Temp;
+        using (var up = Process.Start(StandIn(Path.Combine("Tailscale", "tailscale.exe")), "up --authkey=tskey-auth-test --hostname=jt7-test")) up.WaitForExit();
+        return Address();
+    }
+
+    // This device's address on the network, from the Tailscale stand-in's state.
+    protected string Address()
+    {
         return File.ReadAllLines(Path.Combine(Temp, "Tailscale", "state"))[0].Substring(3);
     }
 

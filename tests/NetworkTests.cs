@@ -15,28 +15,42 @@ public class NetworkTests : LauncherTest
         return Open("name = Net\ninstall = " + game + "\ntarget = net.exe\nvpn = key.txt\nname = Later\ninstall = " + Path.Combine(Temp, "later") + "\n");
     }
 
-    static void SetUpNetwork(LauncherForm form, string expected)
+    // Right-click › Set up multiplayer network once the check the launcher runs at start is over
+    // (the network is set up once at a time); the status line when it is done.
+    static string SetUpNetwork(LauncherForm form)
     {
-        // The check the launcher runs at start is over first: the network is set up once at a time.
         var busy = typeof(JT7Vpn).GetField("busy", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
         Pump(() => (int)busy.GetValue(null) == 0);
         ClickMenu(Tiles(form)[0], "Set up multiplayer network");
-        Pump(() => Status(form) == expected);
+        Pump(() => (int)busy.GetValue(null) == 0);
+        Application.DoEvents();   // the status it posted
+        return Status(form);
     }
 
     [Fact]
     public void SettingUpTheNetworkWithItsKeyUpSaysItIsReady()
     {
         string address = NetworkUp();
-        SetUpNetwork(OpenGame("tskey-auth-test\n"), "Multiplayer network is ready: " + address);
+        Assert.Equal("Multiplayer network is ready: " + address, SetUpNetwork(OpenGame("tskey-auth-test\n")));
+    }
+
+    [Fact]
+    public void SettingUpTheNetworkRunsTheSetupScriptAndSaysItIsReady()
+    {
+        // Tailscale installed but not up; the player said No at start, so the menu sets it up.
+        StandIn(Path.Combine("Tailscale", "tailscale.exe"));
+        StandIn("powershell.exe");
+        JT7Vpn.Decline();
+        string status = SetUpNetwork(OpenGame("tskey-auth-test\n"));
+        Assert.Equal("Multiplayer network ready: " + Address() + ". Friends can join your games.", status);
     }
 
     [Fact]
     public void SettingUpTheNetworkWithoutAKeySaysWhatIsMissing()
     {
-        SetUpNetwork(OpenGame(null), "Multiplayer network: no key yet. key.txt isn't in the game files.");
+        Assert.Equal("Multiplayer network: no key yet. key.txt isn't in the game files.", SetUpNetwork(OpenGame(null)));
         Dispose();
-        SetUpNetwork(OpenGame("tailnet=friends\n"), "Multiplayer network: key.txt has no tskey- line.");
+        Assert.Equal("Multiplayer network: key.txt has no tskey- line.", SetUpNetwork(OpenGame("tailnet=friends\n")));
     }
 
     [Fact]
