@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -141,7 +142,7 @@ internal static class JT7Vpn
             status(L.T("Multiplayer network skipped. Right-click the game › Set up multiplayer network to do it later."));
             return;
         }
-        p.WaitForExit();
+        using (p) p.WaitForExit();
         var fail = File.Exists(log) ? File.ReadAllText(log).Trim() : "no result";
         try { File.Delete(script); if (msi != null) File.Delete(msi); } catch {}
         if (fail != "ok") { status(L.T("Multiplayer network setup failed: {0}", fail)); return; }
@@ -162,11 +163,14 @@ internal static class JT7Vpn
             s.AppendLine("  $p = Start-Process msiexec.exe -ArgumentList '/i', '" + Ps(msi) + "', '/qn', '/norestart' -Wait -PassThru");
             s.AppendLine("  if ($p.ExitCode -ne 0 -and $p.ExitCode -ne 3010) { throw \"Tailscale didn't install (msiexec $($p.ExitCode))\" }");
         }
-        // An inbound rule for every exe of the game.
+        // An inbound rule for every exe of the game. Exes with the same file name share a rule name,
+        // so that name's old rules are deleted once, before the first of them is added.
+        var deleted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var g in exes)
         {
             var rule = "JT7 " + Path.GetFileNameWithoutExtension(g);
-            s.AppendLine("  netsh advfirewall firewall delete rule name='" + Ps(rule) + "' | Out-Null");
+            if (deleted.Add(rule))
+                s.AppendLine("  netsh advfirewall firewall delete rule name='" + Ps(rule) + "' | Out-Null");
             s.AppendLine("  netsh advfirewall firewall add rule name='" + Ps(rule) + "' dir=in action=allow program='" + Ps(g) + "' enable=yes profile=any | Out-Null");
         }
         s.AppendLine("  $ts = '" + Ps(Cli) + "'");

@@ -21,6 +21,7 @@ class LauncherForm : Form
     readonly Label status;
     int gameCount, busyCount;
     List<ReleaseEntry> history;
+    ContextMenuStrip tileMenu;
     SectionLabel logLabel;
     string pendingUpdate;
 
@@ -339,7 +340,9 @@ class LauncherForm : Form
     void ShowMenu(Tile tile, Point at)
     {
         var game = tile.Game;
-        var menu = new ContextMenuStrip
+        // The last right-click menu has closed and run its click by now: release it and its font.
+        if (tileMenu != null) { tileMenu.Font.Dispose(); tileMenu.Dispose(); }
+        var menu = tileMenu = new ContextMenuStrip
         {
             Renderer = new ToyMenuRenderer(), Font = Theme.Mono(10), ShowImageMargin = false,
             BackColor = Theme.Card, ForeColor = Theme.Ink
@@ -500,7 +503,11 @@ class LauncherForm : Form
                     Finish(tile, zip, ex.Message);
                     return;
                 }
-                catch (Exception ex) when ((ex is WebException || ex is IOException) && attempt < 30)
+                // A dropped connection is tried again; a client error such as not found or forbidden is
+                // not, as the link answers the same each time (a timeout or too many requests aside).
+                catch (Exception ex) when ((ex is WebException || ex is IOException) && attempt < 30
+                    && !((ex as WebException)?.Response is HttpWebResponse http && (int)http.StatusCode / 100 == 4
+                        && http.StatusCode != HttpStatusCode.RequestTimeout && (int)http.StatusCode != 429))
                 {
                     int wait = Math.Min(30, 2 * attempt);
                     Busy(tile, tile.Progress < 0 ? 0 : tile.Progress,

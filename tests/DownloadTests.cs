@@ -59,7 +59,7 @@ public class DownloadTests : LauncherTest
     }
 
     [Fact]
-    public void ALinkThatGivesAWebPageIsRefused()
+    public void ALinkThatGivesAWebPageOrNotFoundIsRefusedAtOnce()
     {
         server.Files["share"] = Tuple.Create(System.Text.Encoding.UTF8.GetBytes("<html>sign in</html>"), "text/html; charset=utf-8");
         var form = OpenGame("Paged", "download = " + server.Url + "share\n");
@@ -67,6 +67,14 @@ public class DownloadTests : LauncherTest
         Pump(() => Tiles(form)[0].Progress < 0 && Status(form).StartsWith("Paged: "));
         Assert.Equal("Paged: the link gave a web page, not a .zip. Check the link is shared with \"Anyone with the link\".", Status(form));
         Assert.False(Directory.Exists(Path.Combine(Temp, "Paged")));
+
+        // A link that isn't there answers the same each time: no waits and retries before saying so.
+        Answer(d => { All(d).OfType<TextBox>().Single().Text = server.Url + "gone.zip"; Press(d, "Save"); });
+        ClickMenu(Tiles(form)[0], "Set download link…");
+        Click(Tiles(form)[0], MouseButtons.Left);
+        Pump(() => Tiles(form)[0].Progress < 0 && Status(form).StartsWith("Paged: "), 10);
+        Assert.Equal("Paged: Download failed: The remote server returned an error: (404) Not Found. Click again to continue where it stopped.", Status(form));
+        Assert.Equal(new[] { "share", "gone.zip" }, server.Requests);
     }
 
     [Fact]

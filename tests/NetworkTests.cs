@@ -64,9 +64,11 @@ public class NetworkTests : LauncherTest
     [Fact]
     public void TheSetupScriptAllowsEachExeAndInstallsAndSwitchesOnlyWhenAsked()
     {
-        var exes = new[] { Path.Combine("Net", "net.exe"), Path.Combine("Net", "O'Brien.exe") };
+        var exes = new[] { Path.Combine("Net", "net.exe"), Path.Combine("Net", "O'Brien.exe"), Path.Combine("Net", "bin", "net.exe") };
         string join = JT7Vpn.BuildScript(null, exes, @"C:\Games\Net\key.txt", "jt7-pc", false, @"C:\Temp\log");
-        Assert.Equal(2, join.Split('\n').Count(l => l.Contains("firewall add rule")));
+        Assert.Equal(3, join.Split('\n').Count(l => l.Contains("firewall add rule")));
+        // The two net.exe share a rule name: deleting it again would drop the first one's rule.
+        Assert.Equal(1, join.Split('\n').Count(l => l.Contains("delete rule name='JT7 net'")));
         Assert.Contains("name='JT7 O''Brien' dir=in action=allow program='" + Path.Combine("Net", "O''Brien.exe") + "'", join);
         Assert.DoesNotContain("msiexec", join);
         Assert.DoesNotContain("--force-reauth", join);
