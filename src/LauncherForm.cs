@@ -265,7 +265,7 @@ class LauncherForm : Form
 
         var games = Game.Load(listFile);
         gameCount = games.Count;
-        var networks = new List<Tile>();
+        var updatable = new List<Tile>();
         string section = null;
         foreach (var game in games)
         {
@@ -289,7 +289,7 @@ class LauncherForm : Form
             };
             flow.Controls.Add(tile);
             if (game.Exists && game.Update != null)
-                networks.Add(tile);
+                updatable.Add(tile);
             else
                 JT7Vpn.EnsureAsync(game, SetStatus, false);
         }
@@ -307,7 +307,7 @@ class LauncherForm : Form
         foreach (Control c in Controls)
             if (c is Panel) c.Invalidate();
 
-        foreach (var tile in networks)
+        foreach (var tile in updatable)
             CheckUpdate(tile);
     }
 
