@@ -143,9 +143,9 @@ internal static class JT7Vpn
             return;
         }
         using (p) p.WaitForExit();
-        var fail = File.Exists(log) ? File.ReadAllText(log).Trim() : "no result";
+        var result = File.Exists(log) ? File.ReadAllText(log).Trim() : "no result";
         try { File.Delete(script); if (msi != null) File.Delete(msi); } catch {}
-        if (fail != "ok") { status(L.T("Multiplayer network setup failed: {0}", fail)); return; }
+        if (result != "ok") { status(L.T("Multiplayer network setup failed: {0}", result)); return; }
         try { File.Delete(DeclinedFile); } catch {}
         for (int i = 0; i < 20 && Ip() == null; i++) Thread.Sleep(500);
         var ip = Ip();
@@ -166,12 +166,12 @@ internal static class JT7Vpn
         // An inbound rule for every exe of the game. Exes with the same file name share a rule name,
         // so that name's old rules are deleted once, before the first of them is added.
         var deleted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var g in exes)
+        foreach (var exe in exes)
         {
-            var rule = "JT7 " + Path.GetFileNameWithoutExtension(g);
+            var rule = "JT7 " + Path.GetFileNameWithoutExtension(exe);
             if (deleted.Add(rule))
                 s.AppendLine("  netsh advfirewall firewall delete rule name='" + Ps(rule) + "' | Out-Null");
-            s.AppendLine("  netsh advfirewall firewall add rule name='" + Ps(rule) + "' dir=in action=allow program='" + Ps(g) + "' enable=yes profile=any | Out-Null");
+            s.AppendLine("  netsh advfirewall firewall add rule name='" + Ps(rule) + "' dir=in action=allow program='" + Ps(exe) + "' enable=yes profile=any | Out-Null");
         }
         s.AppendLine("  $ts = '" + Ps(Cli) + "'");
         s.AppendLine("  for ($i = 0; $i -lt 60 -and -not ((Test-Path $ts) -and (Get-Service Tailscale -ErrorAction SilentlyContinue).Status -eq 'Running'); $i++) { Start-Sleep 1 }");
