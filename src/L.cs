@@ -33,9 +33,7 @@ static class L {
       }
       catch { }
       string system = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
-      string pickedFromSystem = Array.IndexOf(Codes, system) >= 0 ? system : "en";
-      current = pickedFromSystem;
-      return pickedFromSystem;
+      return current = Array.IndexOf(Codes, system) >= 0 ? system : "en";
     }
     set {
       // An unknown code is stored as "en", and the saved file receives that normalized value. A
