@@ -83,7 +83,7 @@ public class NetworkTests : LauncherTest
     public void OpenInstallFolderOpensItInExplorerOrSaysWhereItGoes()
     {
         string path = Environment.GetEnvironmentVariable("PATH");
-        File.WriteAllText(Path.Combine(Temp, "explorer.exe"), "#!/bin/sh\necho \"$1\" > " + Temp + "/explored.txt\n");
+        File.WriteAllText(Path.Combine(Temp, "explorer.exe"), "#!/bin/sh\necho \"$1\" > " + Temp + "/explored.tmp && mv " + Temp + "/explored.tmp " + Temp + "/explored.txt\n");
         Chmod(Path.Combine(Temp, "explorer.exe"));
         try
         {

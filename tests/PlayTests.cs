@@ -12,7 +12,7 @@ public class PlayTests : LauncherTest
         string address = NetworkUp();
         string game = Path.Combine(Temp, "game");
         Directory.CreateDirectory(Path.Combine(game, "cfg"));
-        File.WriteAllText(Path.Combine(game, "start.sh"), "#!/bin/sh\n{ echo \"$JT7_TAILSCALE_HOST\"; cat cfg/user.ini; } > played.txt\n");
+        File.WriteAllText(Path.Combine(game, "start.sh"), "#!/bin/sh\n{ echo \"$JT7_TAILSCALE_HOST\"; cat cfg/user.ini; } > played.tmp && mv played.tmp played.txt\n");
         Chmod(Path.Combine(game, "start.sh"));
         File.WriteAllText(Path.Combine(game, "cfg", "user.ini"), "volume=5\n");
         File.WriteAllText(Path.Combine(Dir, "user.ini"), "volume=11\n");
@@ -23,7 +23,7 @@ public class PlayTests : LauncherTest
                 "name = Broken\ninstall = " + game + "\ntarget = broken.sh\n");
             Click(Tiles(form)[0], MouseButtons.Left);
             Assert.Equal("Launched Runner", Status(form));
-            Pump(() => File.Exists(Path.Combine(game, "played.txt")) && File.ReadAllText(Path.Combine(game, "played.txt")).EndsWith("\n"));
+            Pump(() => File.Exists(Path.Combine(game, "played.txt")));
             Assert.Equal(address + "\nvolume=11\n", File.ReadAllText(Path.Combine(game, "played.txt")));
 
             Click(Tiles(form)[1], MouseButtons.Left);
